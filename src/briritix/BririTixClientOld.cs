@@ -1,0 +1,357 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Timers;
+using System.Collections.Generic;
+using System.Threading;
+
+using System.Diagnostics;
+
+using library.briritix.messages;
+
+namespace library.briritix
+{
+    /// <summary>
+    /// Earlier socket client. It queues outgoing messages and sends one every TIMER_SEND ms, and it
+    /// retries the connection every TIMER_CONNECT ms.
+    /// </summary>
+    public class BririTixClientOld
+    {
+        /// <summary>
+        /// The handlers take a BririTixClient, not this class, so ServiceConnect and
+        /// ServiceDisconnect are raised with null in this class.
+        /// </summary>
+        public delegate void BririTixEvent(BririTixClient briritix);
+        public event BririTixEvent Connect;
+        public event BririTixEvent Disconnect;
+        public event BririTixEvent ServiceConnect;
+        public event BririTixEvent ServiceDisconnect;
+        public event BririTixEvent NewData;
+
+        private const int TIMER_CONNECT = 1000;
+        private const int TIMER_SEND = 100;
+        private const int BUFFER_SIZE = 1024;
+
+        private System.Timers.Timer connectTimer;
+        private System.Timers.Timer sendTimer;
+
+        private IPAddress[] ipAddresses;
+        private IPEndPoint ipEnd;
+        private Socket service;
+
+        private List<InMessage> messageQueue;
+
+        private bool _connectingService;
+        private bool _serviceConnected;
+        private bool _initialized;
+        private bool _connected;
+        public bool connected
+        {
+            // service is null after disconnect() until init() runs again, so reading this in that
+            // window throws.
+            get { return (service.Connected && _connected); }
+        }
+        private BririTixStreamType streamType;
+
+
+        public library.briritix.data.BririTixRawDataPacket raw = new data.BririTixRawDataPacket();
+        public library.briritix.data.BririTixDataPacket processed = new data.BririTixDataPacket();
+
+
+        private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+
+        public BririTixClientOld()
+        {
+            init();
+        }
+
+        protected void init()
+        {
+            // init() runs again after a failed connect, because disconnect() clears _initialized.
+            if (!_initialized)
+            {
+                // create the socket
+                ipAddresses = Dns.GetHostAddresses("localhost");
+                // The first address that localhost resolves to is used. The socket is
+                // InterNetwork, so connecting fails if that first address is IPv6.
+                ipEnd = new IPEndPoint(ipAddresses[0], 9875);
+                service = new Socket(
+                    AddressFamily.InterNetwork,
+                    SocketType.Stream,
+                    ProtocolType.IP);
+
+                // timer that attempts to connect to the service
+                connectTimer = new System.Timers.Timer(TIMER_CONNECT);
+                connectTimer.Elapsed += connectTimer_Elapsed;
+
+                messageQueue = new List<InMessage>();
+
+                // timers that handle how we send data
+                
+                sendTimer = new System.Timers.Timer(TIMER_SEND);
+                sendTimer.Elapsed += sendTimer_Elapsed;
+
+                // service event handlers
+                ServiceConnect += new BririTixEvent(BririTixClient_ServiceConnect);
+                ServiceDisconnect += new BririTixEvent(BririTixClient_ServiceDisconnect);
+
+                _connected = false;
+                _serviceConnected = false;
+                _connectingService = false;
+
+
+
+                // start trying to connect
+                attemptConnect();
+                _initialized = true;
+            }
+
+
+        }
+
+
+        private void sendTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            sendQueue();
+        }
+
+        protected void sendQueue()
+        {
+            try
+            {
+                // if messages are queued, send the first one out
+                if (messageQueue.Count > 0 && service.Connected && _serviceConnected)
+                {
+                    InMessage message = messageQueue[0];
+                    // Removed before sending, so a failed BeginSend loses the message and it is
+                    // not retried.
+                    messageQueue.RemoveAt(0);
+                    byte[] byData = System.Text.Encoding.ASCII.GetBytes(message.ToString());
+                    service.BeginSend(byData, 0, byData.Length, SocketFlags.None, new AsyncCallback(service_send), service);
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Debug("sendQueue Exception " + e.Message);
+            }
+        }
+
+
+
+        // attempts to connect to the briritix service
+        protected void attemptConnect()
+        {
+            if (!_connectingService && !_serviceConnected)
+            {
+                _connectingService = true;
+                connectTimer.Start();
+            }
+        }
+        protected void connectTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            connect();
+        }
+        // stop attempting to connect to service
+        protected void endAttemptConnect()
+        {
+            if (_connectingService)
+            {
+                connectTimer.Stop();
+                _connectingService = false;
+            }
+        }
+        // handle connect; attempt to establish connection to service
+        protected void connect()
+        {
+            try
+            {
+                // Connect blocks the timer thread. A failure rebuilds the whole socket, because a
+                // socket whose connect has failed is not reused.
+                service.Connect(ipEnd);
+                if (service.Connected)
+                {
+                    listenForData(service);
+                    // _serviceConnected is set directly without raising ServiceConnect, so the
+                    // send timer is not started here.
+                    if(!_serviceConnected)
+                        _serviceConnected = true;
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Debug("connect Exception " + e.Message);
+                logger.Debug("Lets try to reinitialize the client");
+                // disconnect() stops connectTimer and init() starts it again, which keeps the
+                // retry loop going.
+                disconnect();
+                init();
+            }
+        }
+        
+        // handle disconnect; stop the timers, close socket connection
+        protected void disconnect()
+        {
+            connectTimer.Stop();
+            sendTimer.Stop();
+            // Close and Dispose come before the null assignment, so the old socket is released
+            // before init() creates a new one.
+            service.Close();
+            service.Dispose();
+            service = null;
+            _initialized = false;
+        }
+
+
+
+        // handles event caused by disconnect event from socket client
+        // stops the send timer and restarts the attempt to connect timer
+        protected void BririTixClient_ServiceDisconnect(BririTixClient briritix)
+        {
+            sendTimer.Stop();
+            attemptConnect();
+        }
+
+        // handles event caused by connect event from socket client
+        // restarts the send timer
+        protected void BririTixClient_ServiceConnect(BririTixClient briritix)
+        {
+            endAttemptConnect();
+            requestStatus();
+            sendTimer.Start();
+        }
+
+
+        private void service_send(IAsyncResult ar)
+        {
+            try {
+                service.EndSend(ar);
+            }
+            catch (Exception e)
+            {
+                logger.Debug("service_send Exception: "+e.Message);
+            }
+        }
+
+
+        private void listenForData(Socket socket)
+        {
+            try
+            {
+                // Create the state object.
+                library.sockets.SocketPacket theSocPkt = new library.sockets.SocketPacket(socket);
+
+                socket.BeginReceive(theSocPkt.data, 0, theSocPkt.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), theSocPkt);
+            }
+            catch (Exception exc)
+            {
+                logger.Debug("listenForData Exception: "+exc.Message);
+            }
+        }
+
+
+
+        // collect data received by the socket
+        private void service_receiveData(IAsyncResult async)
+        {
+            try
+            {
+                library.sockets.SocketPacket theSocPkt = (library.sockets.SocketPacket)async.AsyncState;
+
+                int iRx = theSocPkt.client.EndReceive(async);
+                // Zero bytes means the peer closed the connection, and receiving then stops. Text
+                // builds up in sb and is not passed to parseMessage here.
+                if (iRx > 0)
+                {
+                    theSocPkt.sb.Append(System.Text.Encoding.ASCII.GetString(theSocPkt.data, 0, iRx));
+                    theSocPkt.client.BeginReceive(theSocPkt.data, 0, theSocPkt.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), theSocPkt);
+
+                }
+
+            }
+            catch (Exception exc)
+            {
+                logger.Debug("service_receiveData Exception: "+exc.Message+" :: "+exc.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Returns false on parse failure. The connected flags change only when a Connect or
+        /// Disconnect handler is attached, and those events are not raised.
+        /// </summary>
+        private bool parseMessage(String message)
+        {
+            bool success = true;
+            try
+            {
+                OutMessage outMessage = new OutMessage(message);
+                logger.Debug("parseMessage: " + outMessage.ToString().Replace((char)(0), ' '));
+                switch (outMessage.type)
+                {
+                    case BririTixServiceOutMessageType.DATA:
+                        if (streamType == BririTixStreamType.RAW)
+                            raw.import(outMessage.parameters);
+                        else
+                            processed.import(outMessage.parameters);
+                        break;
+                    case BririTixServiceOutMessageType.STATUS:
+                        if (outMessage.parameters.Equals(((int)BririTixDeviceStatus.CONNECTED).ToString()))
+                        {
+                            if (!_connected)
+                            {
+                                if (Connect != null)
+                                    _connected = true;
+                            }
+
+                        }
+                        else
+                        {
+                            if (_connected)
+                            {
+                                if (Disconnect != null)
+                                    _connected = false;
+                            }
+                        }
+                        break;
+                }
+            }
+            catch (Exception exc)
+            {
+                success = false;
+                logger.Debug("parseMessage: " + exc.Message + " :: "+message);
+            }
+            return success;
+
+        }
+
+
+        private void receiveEvent_Completed(object sender, SocketAsyncEventArgs e)
+        {
+            logger.Debug("we have received some info from the client.. parse it");
+        }
+
+
+
+        private void send(InMessage message)
+        {
+            messageQueue.Add(message);
+        }
+
+
+
+
+        public void sendLeds(BririTixLEDConfiguration leds)
+        {
+            InMessage message = new InMessage(BririTixServiceInMessageType.SET_LED);
+            message.parameters = leds.ToString();
+            send(message);
+        }
+
+        public void requestStatus()
+        {
+            InMessage message = new InMessage(BririTixServiceInMessageType.GET_STATUS);
+            send(message);
+        }
+
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using library.sockets;
+
+using library.briritix.data;
+using library.briritix.messages;
+using System.Threading;
+
+namespace library.briritix.processors
+{
+    public class RunningAverageDataProcessor : BaseBririTixDataProcessor, IBririTixDataProcessor
+    {
+        public int length
+        {
+            get
+            {
+                return _length;
+            }
+        }
+        private int _length = 5;
+
+        private List<BririTixRawDataPacket> queue;
+        private Mutex processing = new Mutex();
+        public RunningAverageDataProcessor(int length)
+        {
+            _length = length;
+            queue = new List<BririTixRawDataPacket>();
+        }
+
+        public new BririTixRawDataPacket process(BririTixRawDataPacket input)
+        {
+            processing.WaitOne();
+            if(queue.Count>=length) queue.RemoveAt(0);
+            queue.Add(input);
+
+            BririTixRawDataPacket output = new BririTixRawDataPacket();
+
+            foreach (BririTixRawDataPacket raw in queue)
+            {
+                for (int analogIndex = 0; analogIndex < BririTixConstants.RAW_ANALOG_COUNT; analogIndex++)
+                {
+                    output.analogValues[analogIndex] += Convert.ToUInt16(Math.Floor((double)(raw.analogValues[analogIndex] / queue.Count )));
+                }
+                for (int digitalIndex = 0; digitalIndex < BririTixConstants.RAW_DIGITAL_COUNT; digitalIndex++)
+                {
+                    output.digitalBytes[digitalIndex] += Convert.ToByte(Math.Floor((double)(raw.digitalBytes[digitalIndex] / queue.Count )));
+                }
+            }
+
+            processing.ReleaseMutex();
+            return output;
+        }
+
+    }
+}
