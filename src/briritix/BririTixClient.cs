@@ -23,7 +23,7 @@ namespace library.briritix
         public event BririTixEvent NewData;
 
 
-        protected library.sockets.SocketClient service;
+        protected library.sockets.AsyncStringClient service;
         protected bool _serviceConnected;
         protected bool _briritixConnected;
         /// <summary>
@@ -59,7 +59,7 @@ namespace library.briritix
             // Must run before the socket starts, or the first DATA packet could be converted
             // without this calibration.
             processed.calibration = calibration;
-            service = new library.sockets.SocketClient(9875);
+            service = new library.sockets.AsyncStringClient(9875);
             service.Connect += service_Connect;
             service.Disconnect += service_Disconnect;
             service.DataReceived += service_DataReceived;
@@ -167,7 +167,7 @@ namespace library.briritix
 
         private void send(InMessage message)
         {
-            service.send(message.export());
+            service.send(message.export() + InMessage.MESSAGE_END_DELIM);
         }
 
 

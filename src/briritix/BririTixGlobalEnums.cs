@@ -17,4 +17,23 @@ namespace library.briritix
         PROCESSED,
         RAW,
     }
+
+    /// <summary>
+    /// Device state that the service sends in a STATUS message.
+    /// </summary>
+    public enum BririTixServiceStatus
+    {
+        CONNECTED,
+        DISCONNECTED,
+    }
+
+    /// <summary>
+    /// Device state that a client reads from a STATUS message; the numbers match
+    /// BririTixServiceStatus.
+    /// </summary>
+    public enum BririTixDeviceStatus
+    {
+        CONNECTED,
+        DISCONNECTED,
+    }
 }

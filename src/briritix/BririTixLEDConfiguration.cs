@@ -112,6 +112,22 @@ namespace library.briritix
             autoUpdate();
         }
 
+        public void import(byte[] input)
+        {
+            if (input.Length < 3)
+            {
+                logger.Error("Attempting to import an invalid LED configuration");
+                return;
+            }
+
+            for (int i = 0; i < Count; i++)
+            {
+                leds[i] = (input[1] & (0x01 << i)) != 0;
+            }
+            blinking = (input[2] != 0);
+            autoUpdate();
+        }
+
         public void turnOnAll()
         {
             import("11111111");
