@@ -164,6 +164,8 @@ namespace library.sockets
 
                 string data = string.Empty;
                 int iRx = theSockId.client.EndReceive(asyn);
+                // A receive of nothing means the service closed the connection.
+                if (iRx == 0) throw new SocketException((int)SocketError.ConnectionReset);
 
                 // ASCII decoding turns every byte above 127 into '?'.
                 theSockId.sb.Append(ASCIIEncoding.ASCII.GetString(theSockId.data, 0, iRx));
