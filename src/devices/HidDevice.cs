@@ -24,6 +24,7 @@ namespace library.devices
         private Int32 _inputReportLength;
         private Int32 _outputReportLength;
         private Boolean _connected;
+        private Boolean _disposed;
         private int _reconnectInterval = 1000;
         private ManagementEventWatcher watcher;
 
@@ -35,6 +36,7 @@ namespace library.devices
 
         protected virtual void Dispose(bool isDisposing)
         {
+            _disposed = true;
             if (isDisposing)
             {
                 if(_fileStream != null){
@@ -284,6 +286,11 @@ namespace library.devices
             if (_connected)
             {
                 return true;
+            }
+            // A disposed device neither reconnects nor keeps the device open.
+            if (_disposed)
+            {
+                return false;
             }
 
             String devicePath = getPath();
