@@ -26,7 +26,9 @@ namespace library.briritix.data
 
         public bool import(BririTixRawDataPacket raw)
         {
-            return this.raw.import(raw.export());
+            this.raw.analogValues = (ushort[])raw.analogValues.Clone();
+            this.raw.digitalBytes = (byte[])raw.digitalBytes.Clone();
+            return true;
         }
 
         public bool import(byte[] bytes)
