@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using NLog;
 
 namespace library.briritix.data
@@ -67,16 +68,9 @@ namespace library.briritix.data
 
         public string export()
         {
-            string output = "";
-            foreach (ushort value in analogValues)
-            {
-                output += value.ToString("G", CultureInfo.InvariantCulture) + DELIMITER;
-            }
-            for (int i = 0; i < digitalBytes.Length; i++)
-            {
-                output += (i != 0 ? DELIMITER.ToString() : "") + digitalBytes[i].ToString("G", CultureInfo.InvariantCulture);
-            }
-            return output;
+            string[] values = analogValues.Select(value => value.ToString("G", CultureInfo.InvariantCulture))
+                .Concat(digitalBytes.Select(value => value.ToString("G", CultureInfo.InvariantCulture))).ToArray();
+            return string.Join(DELIMITER.ToString(), values);
         }
     }
 }
