@@ -56,12 +56,7 @@ namespace library.sockets
             {
                 logger.Debug("stop " + ex.Message + " - " + ex.ToString());
             }
-            TcpClient[] all;
-            lock (clients)
-            {
-                all = clients.ToArray();
-            }
-            foreach (TcpClient client in all)
+            foreach (TcpClient client in connected())
             {
                 drop(client);
             }
@@ -188,14 +183,17 @@ namespace library.sockets
             }
         }
 
-        public void sendToAll(string message, bool wait = false)
+        private TcpClient[] connected()
         {
-            TcpClient[] all;
             lock (clients)
             {
-                all = clients.ToArray();
+                return clients.ToArray();
             }
-            foreach (TcpClient client in all)
+        }
+
+        public void sendToAll(string message, bool wait = false)
+        {
+            foreach (TcpClient client in connected())
             {
                 sendTo(client, message, wait);
             }
