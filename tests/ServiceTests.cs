@@ -105,7 +105,10 @@ namespace library.tests
 
             service.stop();
             waitFor(() => events.Contains("ServiceDisconnect"));
-            Assert.Equal(new[] { "ServiceConnect", "ServiceDisconnect" }, events);
+            // The constructor starts the socket, so ServiceConnect may come before the handler is
+            // attached; ServiceDisconnect is raised only after it.
+            events.Remove("ServiceConnect");
+            Assert.Equal(new[] { "ServiceDisconnect" }, events);
             client.Dispose();
         }
 
