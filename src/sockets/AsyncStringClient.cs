@@ -13,6 +13,7 @@ namespace library.sockets
 
         const int TIMEOUT_RECEIVE = 250;
         const int TIMEOUT_SEND = 250;
+        const int DELAY_CONNECT = 1000;
 
         protected Socket server;
         protected Thread appThread;
@@ -25,6 +26,11 @@ namespace library.sockets
         private bool _running = false;
         private bool _disposed = false;
         private char _separator = '\0';
+        /// <summary>
+        /// Text after the last separator of a batch: the start of a message whose end is still to
+        /// come.
+        /// </summary>
+        private string _pending = string.Empty;
 
         protected string _host = string.Empty;
         protected int _port = 0;
@@ -178,7 +184,9 @@ namespace library.sockets
                 }
                 else
                 {
-                    data = theSockId.sb.ToString();
+                    data = _pending + theSockId.sb.ToString();
+                    _pending = data.Substring(data.LastIndexOf(_separator) + 1);
+                    data = data.Substring(0, data.Length - _pending.Length);
 
                     // A payload of a single character is never raised.
                     if (data.Length > 1)
@@ -215,8 +223,8 @@ namespace library.sockets
             finally
             {
                 // The socket is disposed, and Disconnect is raised only if Connect was raised
-                // before. disconnect() then clears _running, so runClient leaves its loop and does
-                // not reconnect.
+                // before. disconnect() then clears _running and receive() is released, so runClient
+                // leaves its loop and does not reconnect.
                 if (_socket_dead == true)
                 {
                     logger.Debug("socket is dead");
@@ -235,6 +243,7 @@ namespace library.sockets
                     }
 
                     this.disconnect();
+                    this.receiveDone.Set();
                 }
             }
         }
@@ -245,9 +254,8 @@ namespace library.sockets
 
             try
             {
-                // The endpoint is always the IPv4 loopback address on _port, and _host takes no
-                // part, so the IPv4 socket is the one created.
-                IPAddress remoteHost = IPAddress.Parse("127.0.0.1");                
+                // The first IPv4 address of _host, or its first address if it has no IPv4 one.
+                IPAddress remoteHost = Dns.GetHostAddresses(_host).OrderBy(address => address.AddressFamily != AddressFamily.InterNetwork).First();
                 IPEndPoint remoteEndPoint = new IPEndPoint(remoteHost, _port);
 
                 if (Socket.OSSupportsIPv6 == true && remoteHost.AddressFamily == AddressFamily.InterNetworkV6)
@@ -263,9 +271,19 @@ namespace library.sockets
 
                 this.server.BeginConnect(remoteEndPoint, new AsyncCallback(server_connect), this.server);
 
-                // Waits with no timeout. It is released by server_connect only after EndConnect
-                // succeeds, or by stop().
+                // Waits with no timeout. It is released by server_connect once the attempt ends,
+                // or by stop().
                 this.connectDone.WaitOne();
+
+                // A refused or failed attempt, or stop(), leaves the socket unconnected: it is
+                // dropped, and runClient tries again DELAY_CONNECT ms later, or stops at stop().
+                if (this.server.Connected == false)
+                {
+                    this.server.Dispose();
+                    this.connectDone.Reset();
+                    this.connectDone.WaitOne(DELAY_CONNECT);
+                    return;
+                }
 
                 // _connected makes Connect fire once per connection. It is cleared again only
                 // where the socket dies in server_receive.
@@ -297,6 +315,7 @@ namespace library.sockets
             catch (Exception ex)
             {
                 logger.Debug("server_connect " + ex.Message + " - " + ex.ToString());
+                this.connectDone.Set();
             }
         }
 
@@ -324,8 +343,8 @@ namespace library.sockets
 
             try
             {
-                // Sends synchronously as ASCII. Any failure closes the socket and stops the loop
-                // without reaching the caller.
+                // Sends synchronously as ASCII. A failure on a connection closes the socket and
+                // stops the loop without reaching the caller; before one, the message is dropped.
                 byte[] sendBuf = System.Text.Encoding.ASCII.GetBytes(message);
 
                 server.Send(sendBuf, 0, sendBuf.Length, 0);
@@ -336,7 +355,7 @@ namespace library.sockets
             }
             finally
             {
-                if (_error == true)
+                if (_error == true && this._connected == true)
                 {
                     this.disconnect();
                 }
@@ -365,8 +384,8 @@ namespace library.sockets
         }
 
         /// <summary>
-        /// Only the disposing path disposes the socket. _running is cleared on every call, but the
-        /// thread is neither woken nor joined.
+        /// Only the disposing path stops the thread and disposes the socket; _running is cleared on
+        /// every call.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -374,6 +393,11 @@ namespace library.sockets
                         
             if (!this._disposed)
             {
+                if (disposing)
+                {
+                    this.stop();
+                }
+
                 if (disposing && this.server != null)
                 {
                     this.server.Dispose();
