@@ -8,7 +8,7 @@ namespace library.sockets
 
     /// <summary>
     /// TCP server on the loopback address: accepts any number of clients, raises each one's text
-    /// as it comes, and sends messages ended by '\0' to one client or to all.
+    /// as its messages, ended by '\0', come whole, and sends such messages to one client or to all.
     /// </summary>
     public class SocketBroadcaster
     {
@@ -116,7 +116,13 @@ namespace library.sockets
                 drop(client);
                 return;
             }
-            raise(ClientMessage, client, Encoding.ASCII.GetString(packet.data, 0, count));
+            // Only whole messages are raised; the text after the last separator waits in the packet
+            // for the rest of its message.
+            packet.sb.Append(Encoding.ASCII.GetString(packet.data, 0, count));
+            string text = packet.sb.ToString();
+            int end = text.LastIndexOf(SEPARATOR) + 1;
+            packet.sb.Remove(0, end);
+            if (end > 0) raise(ClientMessage, client, text.Substring(0, end));
             receive(packet, client);
         }
 
