@@ -53,17 +53,17 @@ namespace library.briritix
         public void start()
         {
             bool createdNew;
-            using (mutex = new Mutex(true, SERVICE_NAME, out createdNew))
+            // The mutex is held until stop(), so that another instance finds it taken.
+            mutex = new Mutex(true, SERVICE_NAME, out createdNew);
+            if (createdNew)
             {
-                if (createdNew)
-                {
-                    serviceThread = new Thread(new ThreadStart(_startService));
-                    serviceThread.Start();
-                } 
-                else
-                {
-                    logger.Debug("Service already running");
-                }
+                serviceThread = new Thread(new ThreadStart(_startService));
+                serviceThread.Start();
+            } 
+            else
+            {
+                mutex.Dispose();
+                logger.Debug("Service already running");
             }
         }
 
@@ -78,6 +78,8 @@ namespace library.briritix
             {
                 logger.Debug("stop "+(e.Message));
             }
+            if (mutex != null)
+                mutex.Dispose();
         }
 
         void device_Connect(BririTixDevice source)
@@ -286,7 +288,8 @@ namespace library.briritix
 
         private void _stop()
         {
-            if (!_isRunning) return;
+            // A start whose server failed has created the device too, so that is stopped as well.
+            if (!_isRunning && device == null) return;
 
             logger.Info("Service is stopping...");
             if (server != null)
