@@ -126,11 +126,11 @@ namespace library.tests
             for (int i = 0; i < 3; i++)
             {
                 samples[i] = new BririTixRawDataPacket();
-                samples[i].analogValues[0] = (ushort)(100 * (i + 1) * (i + 1));
+                samples[i].analogValues[0] = (ushort)(100 * (i + 1) * (i + 1) + 1);
             }
             average.process(samples[0]);
-            Assert.Equal(250, average.process(samples[1]).analogValues[0]);
-            Assert.Equal(650, average.process(samples[2]).analogValues[0]);
+            Assert.Equal(251, average.process(samples[1]).analogValues[0]);
+            Assert.Equal(651, average.process(samples[2]).analogValues[0]);
         }
     }
 }

@@ -34,16 +34,21 @@ namespace library.briritix.processors
             queue.Add(input);
 
             BririTixRawDataPacket output = new BririTixRawDataPacket();
+            // The values are summed first and divided once, so no share of a value is lost.
+            int[] analogSums = new int[BririTixConstants.RAW_ANALOG_COUNT];
+            int[] digitalSums = new int[BririTixConstants.RAW_DIGITAL_COUNT];
 
             foreach (BririTixRawDataPacket raw in queue)
             {
                 for (int analogIndex = 0; analogIndex < BririTixConstants.RAW_ANALOG_COUNT; analogIndex++)
                 {
-                    output.analogValues[analogIndex] += Convert.ToUInt16(Math.Floor((double)(raw.analogValues[analogIndex] / queue.Count )));
+                    analogSums[analogIndex] += raw.analogValues[analogIndex];
+                    output.analogValues[analogIndex] = Convert.ToUInt16(analogSums[analogIndex] / queue.Count);
                 }
                 for (int digitalIndex = 0; digitalIndex < BririTixConstants.RAW_DIGITAL_COUNT; digitalIndex++)
                 {
-                    output.digitalBytes[digitalIndex] += Convert.ToByte(Math.Floor((double)(raw.digitalBytes[digitalIndex] / queue.Count )));
+                    digitalSums[digitalIndex] += raw.digitalBytes[digitalIndex];
+                    output.digitalBytes[digitalIndex] = Convert.ToByte(digitalSums[digitalIndex] / queue.Count);
                 }
             }
 
