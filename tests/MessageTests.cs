@@ -23,8 +23,8 @@ namespace library.tests
             Assert.Equal("0:1:2:3", read.parameters);
 
             Assert.Equal(BririTixServiceOutMessageType.NOOP, new OutMessage("x|1").type);
-            Assert.Equal(BririTixServiceOutMessageType.NOOP, new OutMessage("2|1|3").type);
-            Assert.Equal("", new OutMessage("2|1|3").parameters);
+            Assert.Equal(BririTixServiceOutMessageType.NOOP, new OutMessage("2").type);
+            Assert.Equal("1|3", new OutMessage("2|1|3").parameters);
         }
     }
 }

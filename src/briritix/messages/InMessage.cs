@@ -33,9 +33,9 @@ namespace library.briritix.messages
         {
             if (message == null) return;
             if (message.Length <= 0) return;
-            if (message.Equals(MESSAGE_END_DELIM)) return;
+            if (message.Equals(MESSAGE_END_DELIM.ToString())) return;
             string[] parts = message.Split(new char[] { MESSAGE_TYPE_DELIM });
-            if (parts.Length != 2) return;
+            if (parts.Length < 2) return;
 
             type = (BririTixServiceInMessageType)Enum.ToObject(typeof(BririTixServiceInMessageType),Int32.Parse(parts[0]));
             if (type == BririTixServiceInMessageType.NOOP)

@@ -36,11 +36,11 @@ namespace library.briritix.messages
             {
                 if (message == null) return;
                 if (message.Length <= 0) return;
-                if (message.Equals(MESSAGE_END_DELIM)) return;
+                if (message.Equals(MESSAGE_END_DELIM.ToString())) return;
                 type = BririTixServiceOutMessageType.NOOP;
                 parameters = "";
                 string[] parts = message.Split(new char[] { MESSAGE_TYPE_DELIM });
-                if (parts.Length != 2) return;
+                if (parts.Length < 2) return;
                 int type_index = Int32.Parse(parts[0]);
                 type = (BririTixServiceOutMessageType)Enum.ToObject(typeof(BririTixServiceOutMessageType), type_index);
 
