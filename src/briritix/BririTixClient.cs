@@ -130,7 +130,10 @@ namespace library.briritix
                         break;
                 }
             }
-            catch (Exception e) { }
+            catch (Exception e)
+            {
+                logger.Debug("handleMessage " + e.Message + " - " + e.ToString());
+            }
         }
 
 

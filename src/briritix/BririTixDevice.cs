@@ -66,7 +66,7 @@ namespace library.briritix
 
         private Timer dataProcessingTimer;
         private const int DATA_PROCESSING_INTERVAL = 30;
-        private bool isProcessing = false;
+        private int isProcessing = 0;
 
         private const ushort BRIRITIX_VID = 0x0B6A;
         private const ushort BRIRITIX_PID = 0x5346;
@@ -145,10 +145,10 @@ namespace library.briritix
             if (!connected)
                 return;
 
-            if (isProcessing)
+            // Timer ticks run on pool threads: only one of them processes at a time.
+            if (System.Threading.Interlocked.Exchange(ref isProcessing, 1) == 1)
                 return;
 
-            isProcessing = true;
             foreach (IBririTixDataProcessor processor in processors)
             {
                 raw = processor.process(raw);
@@ -157,7 +157,7 @@ namespace library.briritix
             {
                 ReadData(this);
             }
-            isProcessing = false;
+            isProcessing = 0;
         }
 
         public void updateLEDs()
