@@ -40,7 +40,7 @@ namespace library.briritix
         private IPEndPoint ipEnd;
         private Socket service;
 
-        private List<InMessage> messageQueue;
+        private List<InMessage> messageQueue = new List<InMessage>();
 
         private bool _connectingService;
         private bool _serviceConnected;
@@ -48,9 +48,12 @@ namespace library.briritix
         private bool _connected;
         public bool connected
         {
-            // service is null after disconnect() until init() runs again, so reading this in that
-            // window throws.
-            get { return (service.Connected && _connected); }
+            // service is null after disconnect() until init() runs again.
+            get
+            {
+                Socket socket = service;
+                return (socket != null && socket.Connected && _connected);
+            }
         }
         private BririTixStreamType streamType;
 
@@ -63,6 +66,9 @@ namespace library.briritix
 
         public BririTixClientOld()
         {
+            // service event handlers, added once: init() runs again after each failed connect
+            ServiceConnect += new BririTixEvent(BririTixClient_ServiceConnect);
+            ServiceDisconnect += new BririTixEvent(BririTixClient_ServiceDisconnect);
             init();
         }
 
@@ -73,9 +79,8 @@ namespace library.briritix
             {
                 // create the socket
                 ipAddresses = Dns.GetHostAddresses("localhost");
-                // The first address that localhost resolves to is used. The socket is
-                // InterNetwork, so connecting fails if that first address is IPv6.
-                ipEnd = new IPEndPoint(ipAddresses[0], 9875);
+                // The socket is InterNetwork, so the first IPv4 address of localhost is used.
+                ipEnd = new IPEndPoint(Array.Find(ipAddresses, address => address.AddressFamily == AddressFamily.InterNetwork), 9875);
                 service = new Socket(
                     AddressFamily.InterNetwork,
                     SocketType.Stream,
@@ -85,16 +90,10 @@ namespace library.briritix
                 connectTimer = new System.Timers.Timer(TIMER_CONNECT);
                 connectTimer.Elapsed += connectTimer_Elapsed;
 
-                messageQueue = new List<InMessage>();
-
                 // timers that handle how we send data
                 
                 sendTimer = new System.Timers.Timer(TIMER_SEND);
                 sendTimer.Elapsed += sendTimer_Elapsed;
-
-                // service event handlers
-                ServiceConnect += new BririTixEvent(BririTixClient_ServiceConnect);
-                ServiceDisconnect += new BririTixEvent(BririTixClient_ServiceDisconnect);
 
                 _connected = false;
                 _serviceConnected = false;
@@ -120,15 +119,17 @@ namespace library.briritix
         {
             try
             {
-                // if messages are queued, send the first one out
-                if (messageQueue.Count > 0 && service.Connected && _serviceConnected)
+                lock (messageQueue)
                 {
-                    InMessage message = messageQueue[0];
-                    // Removed before sending, so a failed BeginSend loses the message and it is
-                    // not retried.
-                    messageQueue.RemoveAt(0);
-                    byte[] byData = System.Text.Encoding.ASCII.GetBytes(message.ToString());
-                    service.BeginSend(byData, 0, byData.Length, SocketFlags.None, new AsyncCallback(service_send), service);
+                    // if messages are queued, send the first one out
+                    if (messageQueue.Count > 0 && service.Connected && _serviceConnected)
+                    {
+                        InMessage message = messageQueue[0];
+                        byte[] byData = System.Text.Encoding.ASCII.GetBytes(message.export() + InMessage.MESSAGE_END_DELIM);
+                        service.BeginSend(byData, 0, byData.Length, SocketFlags.None, new AsyncCallback(service_send), service);
+                        // Removed once the send has started, so one that fails to start is tried again.
+                        messageQueue.RemoveAt(0);
+                    }
                 }
             }
             catch (Exception e)
@@ -172,10 +173,12 @@ namespace library.briritix
                 if (service.Connected)
                 {
                     listenForData(service);
-                    // _serviceConnected is set directly without raising ServiceConnect, so the
-                    // send timer is not started here.
+                    // ServiceConnect stops the connect timer and starts the send timer.
                     if(!_serviceConnected)
+                    {
                         _serviceConnected = true;
+                        if (ServiceConnect != null) ServiceConnect(null);
+                    }
                 }
             }
             catch (Exception e)
@@ -192,8 +195,9 @@ namespace library.briritix
         // handle disconnect; stop the timers, close socket connection
         protected void disconnect()
         {
-            connectTimer.Stop();
-            sendTimer.Stop();
+            // init() makes new timers.
+            connectTimer.Dispose();
+            sendTimer.Dispose();
             // Close and Dispose come before the null assignment, so the old socket is released
             // before init() creates a new one.
             service.Close();
@@ -259,25 +263,36 @@ namespace library.briritix
                 library.sockets.SocketPacket theSocPkt = (library.sockets.SocketPacket)async.AsyncState;
 
                 int iRx = theSocPkt.client.EndReceive(async);
-                // Zero bytes means the peer closed the connection, and receiving then stops. Text
-                // builds up in sb and is not passed to parseMessage here.
+                // Zero bytes means the service closed the connection. Each message ends with '\0';
+                // the text after the last one stays in sb for the next receive.
                 if (iRx > 0)
                 {
                     theSocPkt.sb.Append(System.Text.Encoding.ASCII.GetString(theSocPkt.data, 0, iRx));
+                    string text = theSocPkt.sb.ToString();
+                    int end = text.LastIndexOf(OutMessage.MESSAGE_END_DELIM) + 1;
+                    theSocPkt.sb.Remove(0, end);
+                    foreach (string message in text.Substring(0, end).Split(OutMessage.MESSAGE_END_DELIM))
+                    {
+                        if (message.Length > 0) parseMessage(message);
+                    }
                     theSocPkt.client.BeginReceive(theSocPkt.data, 0, theSocPkt.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), theSocPkt);
 
                 }
+                else
+                    throw new SocketException((int)SocketError.ConnectionReset);
 
             }
             catch (Exception exc)
             {
                 logger.Debug("service_receiveData Exception: "+exc.Message+" :: "+exc.ToString());
+                // The service is gone: ServiceDisconnect starts the connect timer again.
+                _serviceConnected = false;
+                if (ServiceDisconnect != null) ServiceDisconnect(null);
             }
         }
 
         /// <summary>
-        /// Returns false on parse failure. The connected flags change only when a Connect or
-        /// Disconnect handler is attached, and those events are not raised.
+        /// Returns false on parse failure.
         /// </summary>
         private bool parseMessage(String message)
         {
@@ -299,8 +314,8 @@ namespace library.briritix
                         {
                             if (!_connected)
                             {
-                                if (Connect != null)
-                                    _connected = true;
+                                _connected = true;
+                                if (Connect != null) Connect(null);
                             }
 
                         }
@@ -308,8 +323,8 @@ namespace library.briritix
                         {
                             if (_connected)
                             {
-                                if (Disconnect != null)
-                                    _connected = false;
+                                _connected = false;
+                                if (Disconnect != null) Disconnect(null);
                             }
                         }
                         break;
@@ -334,7 +349,10 @@ namespace library.briritix
 
         private void send(InMessage message)
         {
-            messageQueue.Add(message);
+            lock (messageQueue)
+            {
+                messageQueue.Add(message);
+            }
         }
 
 
@@ -343,7 +361,7 @@ namespace library.briritix
         public void sendLeds(BririTixLEDConfiguration leds)
         {
             InMessage message = new InMessage(BririTixServiceInMessageType.SET_LED);
-            message.parameters = leds.ToString();
+            message.parameters = leds.export();
             send(message);
         }
 
