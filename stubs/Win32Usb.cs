@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -14,11 +13,6 @@ namespace library.devices
     public partial class Win32Usb
     {
         public const string HID_DEVICE_DIR = "HID_DEVICE_DIR";
-
-        /// <summary>
-        /// The streams behind the handles that CreateFile gave out, kept so that they stay open.
-        /// </summary>
-        private static List<FileStream> openFiles = new List<FileStream>();
 
         protected static void HidD_GetHidGuid(out Guid hidGuid)
         {
@@ -77,12 +71,11 @@ namespace library.devices
         {
             try
             {
+                // The handle is handed to the caller, who closes it, as with the API's.
                 FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite);
-                lock (openFiles)
-                {
-                    openFiles.Add(file);
-                }
-                return file.SafeFileHandle.DangerousGetHandle();
+                IntPtr handle = file.SafeFileHandle.DangerousGetHandle();
+                file.SafeFileHandle.SetHandleAsInvalid();
+                return handle;
             }
             catch (Exception e)
             {

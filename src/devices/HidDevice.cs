@@ -222,7 +222,9 @@ namespace library.devices
                 if (!SetupDiGetDeviceInterfaceDetail(deviceList, ref deviceInterface, IntPtr.Zero, 0, ref buffer_size, IntPtr.Zero))
                 {
                     DeviceInterfaceDetailData details = new DeviceInterfaceDetailData();
-					details.Size = 5;
+                    // The size of the fixed part as the API sees it: 8 in a 64-bit process, 5 in a
+                    // 32-bit one.
+					details.Size = IntPtr.Size == 8 ? 8 : 5;
 
                     if (SetupDiGetDeviceInterfaceDetail(deviceList, ref deviceInterface, ref details, buffer_size, ref buffer_size, IntPtr.Zero))
                     {
@@ -299,6 +301,9 @@ namespace library.devices
             {
                 if (devicePath != "")
                 {
+                    // The stream of an earlier connection owns its handle: closing it releases the
+                    // device before it is opened again.
+                    if (_fileStream != null) _fileStream.Close();
                     // Share mode 0 asks for exclusive access; the overlapped flag is needed
                     // because the FileStream below is opened for async I/O.
                     _hidHandle = CreateFile(devicePath, GENERIC_READ | GENERIC_WRITE, 0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
@@ -326,9 +331,8 @@ namespace library.devices
                                 _inputReportLength = caps.InputReportByteLength;
                                 _outputReportLength = caps.OutputReportByteLength;
 
-                                // ownsHandle is false, so closing the stream does not close
-                                // _hidHandle.
-                                SafeFileHandle file = new SafeFileHandle(_hidHandle, false);
+                                // ownsHandle is true, so closing the stream closes _hidHandle.
+                                SafeFileHandle file = new SafeFileHandle(_hidHandle, true);
                                 _fileStream = new FileStream(file, FileAccess.ReadWrite, _inputReportLength, true);
                                 beginAsyncRead();
                             }
