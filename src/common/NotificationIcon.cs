@@ -46,8 +46,7 @@ namespace library.common
         /// </summary>
         private EventHandler _doubleClick;
         /// <summary>
-        /// Each non-null assignment adds the handler without removing the previous one, so repeated
-        /// sets stack up callbacks.
+        /// A non-null assignment replaces the previous handler.
         /// </summary>
         public EventHandler doubleClick
         {
@@ -56,6 +55,7 @@ namespace library.common
             {
                 if (value != null)
                 {
+                    _notifyIcon.DoubleClick -= _doubleClick;
                     _doubleClick = value;
                     _notifyIcon.DoubleClick += _doubleClick;
                 }
