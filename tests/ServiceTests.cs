@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using library.briritix;
 using library.briritix.messages;
@@ -28,8 +29,15 @@ namespace library.tests
             Directory.CreateDirectory(Path.Combine(folder, "work", "calibration"));
             Directory.SetCurrentDirectory(Path.Combine(folder, "work"));
             new BririTixCalibration().toFile("calibration/calibration.xml");
-            // The named mutex stays taken while the thread that took it lives, as a program's
-            // main thread does; each test's service starts from a thread of its own.
+            startService();
+        }
+
+        /// <summary>
+        /// From a thread of its own, which ends at once: the service holds its named mutex until
+        /// it stops, whatever thread took it.
+        /// </summary>
+        private void startService()
+        {
             Thread starter = new Thread(service.start);
             starter.Start();
             starter.Join();
@@ -92,6 +100,20 @@ namespace library.tests
             return calibration.export();
         }
 
+        /// <summary>
+        /// The open files of this process that are terminals, as the stand-in device is.
+        /// </summary>
+        private static int openTerminals()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process ls = Process.Start(start))
+            {
+                return ls.StandardOutput.ReadToEnd().Split('\n').Count(line => line.Contains("/dev/pts/"));
+            }
+        }
+
         [Fact]
         public void clientSeesTheServiceAndTheDeviceStatus()
         {
@@ -113,10 +135,37 @@ namespace library.tests
         }
 
         [Fact]
+        public void aSecondInstanceFindsTheServiceRunning()
+        {
+            bool createdNew;
+            using (new Mutex(false, BririTixService.SERVICE_NAME, out createdNew))
+            {
+                Assert.False(createdNew);
+            }
+        }
+
+        [Fact]
+        public void clientStartedBeforeTheServiceConnectsWhenItStarts()
+        {
+            service.stop();
+            BririTixClient client = new BririTixClient();
+            Thread.Sleep(100);
+            // Sent while there is no service: dropped, and the client keeps trying.
+            client.requestStatus();
+            startService();
+            waitFor(() => client.lastMessage == "2|" + (int)BririTixServiceStatus.DISCONNECTED);
+            client.Dispose();
+        }
+
+        [Fact]
         public void versionIsAnsweredAfterAMalformedMessage()
         {
             BlockingCollection<string> received = connect();
-            send("x|", "4|");
+            send("x|");
+            // One message in two reads.
+            clients[0].send("4");
+            Thread.Sleep(100);
+            send("|");
             Assert.Equal(typeof(BririTixService).Assembly.GetName().Version.ToString(), next(received, BririTixServiceOutMessageType.VERSION));
         }
 
@@ -191,24 +240,45 @@ namespace library.tests
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             BlockingCollection<string> printed = new BlockingCollection<string>();
-            Process device = Process.Start(start);
-            device.OutputDataReceived += (sender, e) => { if (e.Data != null) printed.Add(e.Data); };
-            device.BeginOutputReadLine();
+            Func<Process> plug = () =>
+            {
+                Process started = Process.Start(start);
+                started.OutputDataReceived += (sender, e) => { if (e.Data != null) printed.Add(e.Data); };
+                started.BeginOutputReadLine();
+                return started;
+            };
+            int terminals = openTerminals();
+            Process device = plug();
             BririTixClient client = new BririTixClient();
+            BririTixClientOld old = new BririTixClientOld();
             try
             {
                 waitFor(() => client.connected && client.processed.gripper == 100);
+                waitFor(() => old.connected && old.processed.gripper == 100);
                 Assert.Equal(new[] { 0, 0, 22, 0 }, new[] { client.processed.rotator, client.processed.shoulder, client.processed.wrist, client.processed.swivel });
                 Assert.True(client.processed.coinFront);
                 Assert.False(client.processed.coinBack);
+
+                // Unplugged and plugged again: the device is opened again, and the earlier handle
+                // is closed. Mono's FileStream leaves closing its handle to the handle's finalizer.
+                device.StandardInput.Close();
+                waitFor(() => !client.connected && !old.connected);
+                device = plug();
+                waitFor(() => client.connected && old.connected);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Equal(terminals + 1, openTerminals());
 
                 client.sendLeds(new BririTixLEDConfiguration(null, "10100000"));
                 string line;
                 while (printed.TryTake(out line, 10000) && line != "01 05 FF 01 01 00 00 00") { }
                 Assert.Equal("01 05 FF 01 01 00 00 00", line);
+                old.sendLeds(new BririTixLEDConfiguration(null, "01000000"));
+                while (printed.TryTake(out line, 10000) && line != "01 02 FF 00 00 00 00 00") { }
+                Assert.Equal("01 02 FF 00 00 00 00 00", line);
 
                 device.StandardInput.Close();
-                waitFor(() => !client.connected);
+                waitFor(() => !client.connected && !old.connected);
             }
             finally
             {
