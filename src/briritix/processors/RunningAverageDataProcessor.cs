@@ -43,13 +43,19 @@ namespace library.briritix.processors
                 for (int analogIndex = 0; analogIndex < BririTixConstants.RAW_ANALOG_COUNT; analogIndex++)
                 {
                     analogSums[analogIndex] += raw.analogValues[analogIndex];
-                    output.analogValues[analogIndex] = Convert.ToUInt16(analogSums[analogIndex] / queue.Count);
                 }
                 for (int digitalIndex = 0; digitalIndex < BririTixConstants.RAW_DIGITAL_COUNT; digitalIndex++)
                 {
                     digitalSums[digitalIndex] += raw.digitalBytes[digitalIndex];
-                    output.digitalBytes[digitalIndex] = Convert.ToByte(digitalSums[digitalIndex] / queue.Count);
                 }
+            }
+            for (int analogIndex = 0; analogIndex < BririTixConstants.RAW_ANALOG_COUNT; analogIndex++)
+            {
+                output.analogValues[analogIndex] = Convert.ToUInt16(analogSums[analogIndex] / queue.Count);
+            }
+            for (int digitalIndex = 0; digitalIndex < BririTixConstants.RAW_DIGITAL_COUNT; digitalIndex++)
+            {
+                output.digitalBytes[digitalIndex] = Convert.ToByte(digitalSums[digitalIndex] / queue.Count);
             }
 
             processing.ReleaseMutex();
