@@ -268,10 +268,7 @@ namespace library.briritix
                 if (iRx > 0)
                 {
                     theSocPkt.sb.Append(System.Text.Encoding.ASCII.GetString(theSocPkt.data, 0, iRx));
-                    string text = theSocPkt.sb.ToString();
-                    int end = text.LastIndexOf(OutMessage.MESSAGE_END_DELIM) + 1;
-                    theSocPkt.sb.Remove(0, end);
-                    foreach (string message in text.Substring(0, end).Split(OutMessage.MESSAGE_END_DELIM))
+                    foreach (string message in theSocPkt.takeWhole(OutMessage.MESSAGE_END_DELIM).Split(OutMessage.MESSAGE_END_DELIM))
                     {
                         if (message.Length > 0) parseMessage(message);
                     }

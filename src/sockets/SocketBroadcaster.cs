@@ -119,10 +119,8 @@ namespace library.sockets
             // Only whole messages are raised; the text after the last separator waits in the packet
             // for the rest of its message.
             packet.sb.Append(Encoding.ASCII.GetString(packet.data, 0, count));
-            string text = packet.sb.ToString();
-            int end = text.LastIndexOf(SEPARATOR) + 1;
-            packet.sb.Remove(0, end);
-            if (end > 0) raise(ClientMessage, client, text.Substring(0, end));
+            string whole = packet.takeWhole(SEPARATOR);
+            if (whole.Length > 0) raise(ClientMessage, client, whole);
             receive(packet, client);
         }
 

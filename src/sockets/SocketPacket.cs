@@ -16,5 +16,17 @@ namespace library.sockets
         {
             this.client = client;
         }
+
+        /// <summary>
+        /// Takes the gathered text up to and including the last separator: the whole messages.
+        /// The rest stays in sb for the next receive.
+        /// </summary>
+        public string takeWhole(char separator)
+        {
+            string text = sb.ToString();
+            int end = text.LastIndexOf(separator) + 1;
+            sb.Remove(0, end);
+            return text.Substring(0, end);
+        }
     }
 }
