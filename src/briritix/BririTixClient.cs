@@ -59,7 +59,7 @@ namespace library.briritix
             // Must run before the socket starts, or the first DATA packet could be converted
             // without this calibration.
             processed.calibration = calibration;
-            service = new library.sockets.AsyncStringClient(9875);
+            service = new library.sockets.AsyncStringClient(BririTixService.SERVICE_PORT);
             service.Connect += service_Connect;
             service.Disconnect += service_Disconnect;
             service.DataReceived += service_DataReceived;
@@ -126,7 +126,7 @@ namespace library.briritix
                         calibration.import(message.parameters);
                         break;
                     default:
-                        logger.Debug("other message " + message.ToString().Replace((char)(0), '?'));
+                        logger.Debug("other message " + message.ToString().Replace(OutMessage.MESSAGE_END_DELIM, '?'));
                         break;
                 }
             }

@@ -80,7 +80,7 @@ namespace library.briritix
                 // create the socket
                 ipAddresses = Dns.GetHostAddresses("localhost");
                 // The socket is InterNetwork, so the first IPv4 address of localhost is used.
-                ipEnd = new IPEndPoint(Array.Find(ipAddresses, address => address.AddressFamily == AddressFamily.InterNetwork), 9875);
+                ipEnd = new IPEndPoint(Array.Find(ipAddresses, address => address.AddressFamily == AddressFamily.InterNetwork), BririTixService.SERVICE_PORT);
                 service = new Socket(
                     AddressFamily.InterNetwork,
                     SocketType.Stream,
@@ -297,7 +297,7 @@ namespace library.briritix
             try
             {
                 OutMessage outMessage = new OutMessage(message);
-                logger.Debug("parseMessage: " + outMessage.ToString().Replace((char)(0), ' '));
+                logger.Debug("parseMessage: " + outMessage.ToString().Replace(OutMessage.MESSAGE_END_DELIM, ' '));
                 switch (outMessage.type)
                 {
                     case BririTixServiceOutMessageType.DATA:
