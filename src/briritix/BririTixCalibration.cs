@@ -32,14 +32,14 @@ namespace library.briritix
 
         public BririTixCalibration() {
 
-            rests = new ushort[15];
-            mins = new ushort[15];
-            maxs = new ushort[15];
-            for (int i = 0; i < 15; i++)
+            rests = new ushort[BririTixConstants.RAW_ANALOG_COUNT];
+            mins = new ushort[BririTixConstants.RAW_ANALOG_COUNT];
+            maxs = new ushort[BririTixConstants.RAW_ANALOG_COUNT];
+            for (int i = 0; i < BririTixConstants.RAW_ANALOG_COUNT; i++)
             {
                 mins[i] = 0;
                 maxs[i] = 65535;
-                rests[i] = Convert.ToUInt16(Math.Floor(32767.0));
+                rests[i] = 32767;
             }
         }
 
@@ -49,39 +49,39 @@ namespace library.briritix
         /// </summary>
         internal ushort getMin(uint sensorId)
         {
-            if (sensorId < 15)
+            if (sensorId < BririTixConstants.RAW_ANALOG_COUNT)
                 return mins[sensorId];
             else
                 return 0;
         }
         internal ushort getMax(uint sensorId)
         {
-            if (sensorId < 15)
+            if (sensorId < BririTixConstants.RAW_ANALOG_COUNT)
                 return maxs[sensorId];
             else
                 return 65535;
         }
         internal ushort getRest(uint sensorId)
         {
-            if (sensorId < 15)
+            if (sensorId < BririTixConstants.RAW_ANALOG_COUNT)
                 return rests[sensorId];
             else
-                return Convert.ToUInt16(Math.Floor((decimal)65535 / 2));
+                return 65535 / 2;
         }
 
         internal void setMin(uint sensorId, ushort newValue)
         {
-            if (sensorId < 15)
+            if (sensorId < BririTixConstants.RAW_ANALOG_COUNT)
                 mins[sensorId] = newValue;
         }
         internal void setMax(uint sensorId, ushort newValue)
         {
-            if (sensorId < 15)
+            if (sensorId < BririTixConstants.RAW_ANALOG_COUNT)
                 maxs[sensorId] = newValue;
         }
         internal void setRest(uint sensorId, ushort newValue)
         {
-            if (sensorId < 15)
+            if (sensorId < BririTixConstants.RAW_ANALOG_COUNT)
                 rests[sensorId] = newValue;
         }
 
@@ -124,7 +124,7 @@ namespace library.briritix
                     try
                     {
                         ushort id = ushort.Parse(values[0]);
-                        if (id < 15)
+                        if (id < BririTixConstants.RAW_ANALOG_COUNT)
                         {
                             ushort min = (values[1] != "") ? ushort.Parse(values[1]) : mins[id];
                             ushort rest = (values[2] != "") ? ushort.Parse(values[2]) : rests[id];
@@ -152,7 +152,7 @@ namespace library.briritix
 
             String output = "";
             uint i;
-            for (i = 0; i < 15; i++)
+            for (i = 0; i < BririTixConstants.RAW_ANALOG_COUNT; i++)
             {
                 if (i != 0)
                 {
