@@ -78,9 +78,9 @@ namespace library.briritix
 
         public byte[] ToBytes()
         {
-            byte[] output = new byte[8];
+            byte[] output = new byte[BririTixConstants.OUTPUT_REPORT_LENGTH];
             output[0] = 0x01;
-            for(int led =0; led < 8; led++)
+            for(int led =0; led < Count; led++)
                 if (leds[led])
                     output[1] += (byte)(0x01 << led);
             if (blinking)
