@@ -243,9 +243,9 @@ namespace library.briritix
             try
             {
                 // Create the state object.
-                library.sockets.SocketPacket theSocPkt = new library.sockets.SocketPacket(socket);
+                library.sockets.SocketPacket packet = new library.sockets.SocketPacket(socket);
 
-                socket.BeginReceive(theSocPkt.data, 0, theSocPkt.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), theSocPkt);
+                socket.BeginReceive(packet.data, 0, packet.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), packet);
             }
             catch (Exception exc)
             {
@@ -260,19 +260,19 @@ namespace library.briritix
         {
             try
             {
-                library.sockets.SocketPacket theSocPkt = (library.sockets.SocketPacket)async.AsyncState;
+                library.sockets.SocketPacket packet = (library.sockets.SocketPacket)async.AsyncState;
 
-                int iRx = theSocPkt.client.EndReceive(async);
+                int count = packet.client.EndReceive(async);
                 // Zero bytes means the service closed the connection. Each message ends with '\0';
                 // the text after the last one stays in sb for the next receive.
-                if (iRx > 0)
+                if (count > 0)
                 {
-                    theSocPkt.sb.Append(System.Text.Encoding.ASCII.GetString(theSocPkt.data, 0, iRx));
-                    foreach (string message in theSocPkt.takeWhole(OutMessage.MESSAGE_END_DELIM).Split(OutMessage.MESSAGE_END_DELIM))
+                    packet.sb.Append(System.Text.Encoding.ASCII.GetString(packet.data, 0, count));
+                    foreach (string message in packet.takeWhole(OutMessage.MESSAGE_END_DELIM).Split(OutMessage.MESSAGE_END_DELIM))
                     {
                         if (message.Length > 0) parseMessage(message);
                     }
-                    theSocPkt.client.BeginReceive(theSocPkt.data, 0, theSocPkt.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), theSocPkt);
+                    packet.client.BeginReceive(packet.data, 0, packet.data.Length, SocketFlags.None, new AsyncCallback(service_receiveData), packet);
 
                 }
                 else

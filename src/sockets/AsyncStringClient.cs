@@ -134,15 +134,15 @@ namespace library.sockets
 
         public void receive()
         {
-            SocketPacket theSocPkt = null;
+            SocketPacket packet = null;
 
             try
             {
-                theSocPkt = new SocketPacket(server);
+                packet = new SocketPacket(server);
 
                 this.receiveDone.Reset();
 
-                server.BeginReceive(theSocPkt.data, 0, 1024, 0, new AsyncCallback(server_receive), theSocPkt);
+                server.BeginReceive(packet.data, 0, packet.data.Length, 0, new AsyncCallback(server_receive), packet);
 
                 if (this.receiveDone.WaitOne() == false)
                 {
@@ -155,36 +155,36 @@ namespace library.sockets
             }
             finally
             {
-                theSocPkt = null;
+                packet = null;
             }
         }
 
         protected void server_receive(IAsyncResult asyn)
         {
             bool _socket_dead = false;
-            SocketPacket theSockId = null;
+            SocketPacket packet = null;
 
             try
             {
-                theSockId = (SocketPacket)asyn.AsyncState;
+                packet = (SocketPacket)asyn.AsyncState;
 
                 string data = string.Empty;
-                int iRx = theSockId.client.EndReceive(asyn);
+                int count = packet.client.EndReceive(asyn);
                 // A receive of nothing means the service closed the connection.
-                if (iRx == 0) throw new SocketException((int)SocketError.ConnectionReset);
+                if (count == 0) throw new SocketException((int)SocketError.ConnectionReset);
 
                 // ASCII decoding turns every byte above 127 into '?'.
-                theSockId.sb.Append(ASCIIEncoding.ASCII.GetString(theSockId.data, 0, iRx));
+                packet.sb.Append(ASCIIEncoding.ASCII.GetString(packet.data, 0, count));
 
                 // While more bytes are already buffered, keep appending to the same packet so the
                 // split sees them together. receiveDone is set only once nothing is left.
-                if (theSockId.client.Available != 0)
+                if (packet.client.Available != 0)
                 {
-                    server.BeginReceive(theSockId.data, 0, 1024, 0, new AsyncCallback(server_receive), theSockId);
+                    server.BeginReceive(packet.data, 0, packet.data.Length, 0, new AsyncCallback(server_receive), packet);
                 }
                 else
                 {
-                    data = _pending + theSockId.sb.ToString();
+                    data = _pending + packet.sb.ToString();
                     _pending = data.Substring(data.LastIndexOf(_separator) + 1);
                     data = data.Substring(0, data.Length - _pending.Length);
 
@@ -202,10 +202,10 @@ namespace library.sockets
                         }
                     }
 
-                    theSockId.client = null;
-                    theSockId.sb.Clear();
-                    theSockId.sb = null;
-                    theSockId = null;
+                    packet.client = null;
+                    packet.sb.Clear();
+                    packet.sb = null;
+                    packet = null;
 
                     this.receiveDone.Set();
                 }
@@ -229,9 +229,9 @@ namespace library.sockets
                 {
                     logger.Debug("socket is dead");
                     
-                    theSockId.client.Dispose();
-                    theSockId.client = null;
-                    theSockId = null;
+                    packet.client.Dispose();
+                    packet.client = null;
+                    packet = null;
 
                     if (this._connected == true)
                     {
@@ -367,7 +367,7 @@ namespace library.sockets
             try
             {
                 Socket s = (Socket)asyn.AsyncState;
-                int iBytesSent = s.EndSend(asyn);
+                s.EndSend(asyn);
 
                 this.sendDone.Set();
             }
