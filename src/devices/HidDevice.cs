@@ -141,15 +141,12 @@ namespace library.devices
             // The watcher is built once; later calls just restart it.
             if (watcher == null)
             {
-                ManagementOperationObserver oo = new ManagementOperationObserver();
-
                 try
                 {
                     WqlEventQuery query = new WqlEventQuery();
                     query.EventClassName = "__InstanceOperationEvent";
                     query.WithinInterval = new TimeSpan(500);
-                    string myCondition = "TargetInstance ISA 'Win32_USBControllerDevice'";
-                    query.Condition = myCondition;
+                    query.Condition = "TargetInstance ISA 'Win32_USBControllerDevice'";
 
                     watcher = new ManagementEventWatcher(query);
                     watcher.EventArrived += new EventArrivedEventHandler(watcher_EventArrived);
@@ -224,7 +221,7 @@ namespace library.devices
                     DeviceInterfaceDetailData details = new DeviceInterfaceDetailData();
                     // The size of the fixed part as the API sees it: 8 in a 64-bit process, 5 in a
                     // 32-bit one.
-					details.Size = IntPtr.Size == 8 ? 8 : 5;
+                    details.Size = IntPtr.Size == 8 ? 8 : 5;
 
                     if (SetupDiGetDeviceInterfaceDetail(deviceList, ref deviceInterface, ref details, buffer_size, ref buffer_size, IntPtr.Zero))
                     {
