@@ -86,7 +86,7 @@ namespace library.briritix
         {
             OutMessage statusMessage = new OutMessage(BririTixServiceOutMessageType.STATUS);
             statusMessage.parameters = ((int)BririTixServiceStatus.CONNECTED).ToString();
-            logger.Debug("device_Connect "+(statusMessage.parameters.ToString()));
+            logger.Debug("device_Connect " + statusMessage.parameters);
             server.sendToAll(statusMessage.export(), true);
         }
 
@@ -112,7 +112,7 @@ namespace library.briritix
         {
             OutMessage statusMessage = new OutMessage(BririTixServiceOutMessageType.STATUS);
             statusMessage.parameters = ((int)BririTixServiceStatus.DISCONNECTED).ToString();
-            logger.Debug("device_Disconnect "+(statusMessage.parameters.ToString()));
+            logger.Debug("device_Disconnect " + statusMessage.parameters);
             server.sendToAll(statusMessage.export(), true);
         }
 
